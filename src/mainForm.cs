@@ -275,8 +275,8 @@ namespace U_TOOL
             comboBox_protocal.Items.Clear();
             comboBox_protocal.Items.Add("MODBUS");
             comboBox_protocal.Items.Add("GPS");
-            comboBox_protocal.Text = Properties.Settings.Default.IapProtocal;
             comboBox_protocal.SelectedIndex = 0;
+            comboBox_protocal.Text = Properties.Settings.Default.IapProtocal;
 
             comboBox_BaudRate.Items.Clear();
             comboBox_BaudRate.Items.Add("115200");
