@@ -1083,6 +1083,9 @@ namespace U_TOOL
 
         private void timer1_Tick(object sender, EventArgs e)
         {
+            // Mono的SerialPort不触发DataReceived事件，由定时器读取串口数据
+            if (Type.GetType("Mono.Runtime") != null && serialPort1.IsOpen && serialPort1.BytesToRead > 0)
+                DataReceived(serialPort1);
             listbox_show();
         }
 
