@@ -22,19 +22,14 @@ static int same(const char *s, size_t len, const char *name)
 
 long long WritePrivateProfileString(const char *section, const char *key, const char *val, const char *filePath)
 {
-    char *path = strdup(filePath), *p, *old = NULL;
+    char *path = strdup(filePath), *p, *text, *out;
     for (p = path; *p; p++) if (*p == '\\') *p = '/';
 
     long size = 0;
     FILE *f = fopen(path, "rb");
-    if (f) {
-        fseek(f, 0, SEEK_END); size = ftell(f); rewind(f);
-        old = malloc(size + 1);
-        size = (long)fread(old, 1, size, f);
-        fclose(f);
-    }
-    char *text = malloc(size + 2), *out;
-    memcpy(text, old ? old : "", size);
+    if (f) { fseek(f, 0, SEEK_END); size = ftell(f); rewind(f); }
+    text = malloc(size + 2);
+    if (f) { size = (long)fread(text, 1, size, f); fclose(f); }
     if (size && text[size - 1] != '\n') text[size++] = '\n';
     text[size] = 0;
 
@@ -71,6 +66,6 @@ long long WritePrivateProfileString(const char *section, const char *key, const 
     int ok = 0;
     f = fopen(path, "wb");
     if (f) { ok = fputs(out, f) >= 0; ok = (fclose(f) == 0) && ok; }
-    free(path); free(old); free(text); free(out);
+    free(path); free(text); free(out);
     return ok;
 }
