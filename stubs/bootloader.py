@@ -2,13 +2,15 @@
 """Stand-in for the device: its bootloader in MODBUS-IAP and GPS-IAP, on stdin/stdout.
 
 device.sh runs it on one end of a pty pair made by socat; the program opens the other end.
-It keeps boot or application mode and a flash image, answers each request in one write and
-leaves a frame with a bad CRC, or for another address, unanswered. When the application is
-started (MODBUS 0x26, GPS A4) the image, as long as the stored size, is written to --image.
+It keeps boot or application mode and a flash image, answers each request in one write (with
+--split, its first four bytes and then the rest, as a slow line delivers it) and leaves a frame
+with a bad CRC, or for another address, unanswered. When the application is started (MODBUS
+0x26, GPS A4) the image, as long as the stored size, is written to --image.
 """
 import argparse
 import os
 import select
+import time
 
 
 def crc16(data):
@@ -135,7 +137,9 @@ def main():
     parser.add_argument('--addr', type=lambda s: int(s, 16), default=0x0F, help='MODBUS address, hex (0F)')
     parser.add_argument('--markcode', default='8603', help='marking code, 4 characters (8603)')
     parser.add_argument('--version', type=int, default=1, help='hardware version (1)')
-    device = Bootloader(parser.parse_args())
+    parser.add_argument('--split', type=int, default=0, help='ms between a reply\'s first four bytes and the rest (0)')
+    opts = parser.parse_args()
+    device = Bootloader(opts)
     buf = bytearray()
     while True:
         # A partial frame that stays incomplete for 0.5 s is dropped, as between frames.
@@ -147,6 +151,10 @@ def main():
             break
         buf += data
         for reply in device.take(buf):
+            if opts.split:
+                os.write(1, reply[:4])
+                time.sleep(opts.split / 1000)
+                reply = reply[4:]
             os.write(1, reply)
 
 
