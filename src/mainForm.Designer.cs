@@ -170,7 +170,7 @@ namespace U_TOOL
             this.textBox_file.Anchor = ((System.Windows.Forms.AnchorStyles)(((System.Windows.Forms.AnchorStyles.Top | System.Windows.Forms.AnchorStyles.Left) 
             | System.Windows.Forms.AnchorStyles.Right)));
             this.textBox_file.Location = new System.Drawing.Point(333, 25);
-            this.textBox_file.MaxLength = 16;
+            this.textBox_file.MaxLength = 32767;
             this.textBox_file.Name = "textBox_file";
             this.textBox_file.Size = new System.Drawing.Size(442, 21);
             this.textBox_file.TabIndex = 27;
@@ -231,7 +231,7 @@ namespace U_TOOL
             this.cb_isdebug.Text = "是否显示Debug信息";
             this.cb_isdebug.UseVisualStyleBackColor = true;
             this.cb_isdebug.Visible = false;
-            this.cb_isdebug.TextChanged += new System.EventHandler(this.cb_isdebug_CheckedChanged);
+            this.cb_isdebug.CheckedChanged += new System.EventHandler(this.cb_isdebug_CheckedChanged);
             // 
             // comboBox_BaudRate_boot
             // 

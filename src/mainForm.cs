@@ -60,6 +60,7 @@ namespace U_TOOL
 
         private void RefreshComPorts()
         {
+            string currentSelection = com_port.Text;
             com_port.Items.Clear();
             var ports = SetupApiHelper.GetComPortInfos();
             
@@ -89,9 +90,10 @@ namespace U_TOOL
 
             if (com_port.Items.Count > 0)
             {
-                // Clearing the list drops the selection, so the first port is selected. Form1_Load
-                // then restores the saved one.
+                // Clearing the list drops the selection, so the first port is selected, unless the
+                // port selected before is still listed. Form1_Load then restores the saved one.
                 com_port.SelectedIndex = 0; // 默认选择第一个
+                if (com_port.Items.Contains(currentSelection)) com_port.Text = currentSelection;
             }
         }
 
@@ -235,13 +237,17 @@ namespace U_TOOL
         {
             // Ten-slot buffer emptied by listbox_show. show_cnt wraps, so more than ten lines
             // between flushes overwrite the oldest pending ones.
-            show_cnt %= 10;
-            str_show[show_cnt++] = "[" + DateTime.Now.ToString("HH:mm:ss.fff") + "] " + str;
-            show_flg = 1;
+            // The serial worker thread adds lines too, so the buffer is locked.
+            lock (str_show)
+            {
+                show_cnt %= 10;
+                str_show[show_cnt++] = "[" + DateTime.Now.ToString("HH:mm:ss.fff") + "] " + str;
+                show_flg = 1;
+            }
 
-            // With debug on, the line is flushed at once. Otherwise it waits for the next timer1
-            // tick.
-            if (DEBUG_LEVEL1 || DEBUG_LEVEL2)
+            // With debug on, a line added on the UI thread is flushed at once. Otherwise, or from
+            // the serial worker thread, it waits for the next timer1 tick.
+            if ((DEBUG_LEVEL1 || DEBUG_LEVEL2) && !InvokeRequired)
                 listbox_show();
         }
 
@@ -417,6 +423,7 @@ namespace U_TOOL
             while(true)
             {
                 count++;    // 重试次数加一
+                BYTE_CNT = 0;    // 重发前清空接收
                 SerialPort_Write(0, data, data.Length);
                 if (DEBUG_LEVEL1) show_add("检查硬件版本TX: " + ConvertToHexString(data, data.Length));
                 bool retry = false;
@@ -590,6 +597,7 @@ namespace U_TOOL
                 while (true)
                 {
                     count++;
+                    BYTE_CNT = 0;    // 重发前清空接收
                     SerialPort_Write(0, data, data.Length);
                     if (DEBUG_LEVEL1)
                     {
@@ -706,6 +714,7 @@ namespace U_TOOL
                 while (true)
                 {
                     count++;
+                    BYTE_CNT = 0;    // 重发前清空接收
                     SerialPort_Write(0, data, data.Length);
                     if (DEBUG_LEVEL1) show_add("循环检验TX: " + ConvertToHexString(data, data.Length));
                     bool retry = false;
@@ -1055,18 +1064,21 @@ namespace U_TOOL
         {
             if (show_flg != 0)
             {
-                show_flg = 0;
-                for(int i = 0; i < 10; i++)
+                lock (str_show)
                 {
-                    if (!string.IsNullOrEmpty(str_show[i]))
+                    show_flg = 0;
+                    for(int i = 0; i < 10; i++)
                     {
-                        listBox1.Items.Add(str_show[i]);
-                        str_show[i] = "";
+                        if (!string.IsNullOrEmpty(str_show[i]))
+                        {
+                            listBox1.Items.Add(str_show[i]);
+                            str_show[i] = "";
+                        }
                     }
+                    // Slots are cleared as they are copied, so the next show_add starts again at slot
+                    // 0.
+                    show_cnt = 0;
                 }
-                // Slots are cleared as they are copied, so the next show_add starts again at slot
-                // 0.
-                show_cnt = 0;
                 // After a click, auto-scroll stays off for 3000 flushes. A double-click sets the
                 // count back to 0.
                 if (click_timeout == 0)
@@ -1371,6 +1383,7 @@ namespace U_TOOL
             {
                 infors.Add(line);
             }
+            sr.Close();
             return infors;
         }
 
@@ -2025,11 +2038,12 @@ namespace U_TOOL
                 SerialPort_Write(0, data, data.Length);
                 if (DEBUG_LEVEL1) show_add("BOOT跳转TX: " + ConvertToHexString(data, data.Length));
                 // Waits up to 50 × 10 ms per attempt. There are five attempts, with 500 ms pauses
-                // between them.
+                // between them. A reply is complete once it holds its payload length, bytes 3..4
+                // high byte first, plus the 9 bytes of frame around it.
                 for (int i2 = 0; i2 < 50; i2++)
                 {
                     Delay(10);
-                    if ((BYTE_CNT > 3) && (BYTE_CNT >= BYTE_RCV[3]))
+                    if ((BYTE_CNT > 4) && (BYTE_CNT >= ((BYTE_RCV[3] << 8) | BYTE_RCV[4]) + 9))
                     {
                         break;
                     }
@@ -2108,7 +2122,7 @@ namespace U_TOOL
             for (int i = 0; i < 5; i++)
             {
                 Delay(100);
-                if ((BYTE_CNT > 3) && (BYTE_CNT >= BYTE_RCV[3]))
+                if ((BYTE_CNT > 4) && (BYTE_CNT >= ((BYTE_RCV[3] << 8) | BYTE_RCV[4]) + 9))
                 {
                     break;
                 }
@@ -2205,6 +2219,7 @@ namespace U_TOOL
                 while (true)
                 {
                     count++;
+                    BYTE_CNT = 0;    // 重发前清空接收
                     SerialPort_Write(0, data, index);
                     if (DEBUG_LEVEL1)
                     {
@@ -2303,7 +2318,7 @@ namespace U_TOOL
                 for (int i2 = 0; i2 < 100; i2++)
                 {
                     Delay(10);
-                    if ((BYTE_CNT > 3) && (BYTE_CNT >= BYTE_RCV[3]))
+                    if ((BYTE_CNT > 4) && (BYTE_CNT >= ((BYTE_RCV[3] << 8) | BYTE_RCV[4]) + 9))
                     {
                         break;
                     }
@@ -2456,26 +2471,34 @@ namespace U_TOOL
                 return;
             }
 
-            show_add("连接成功, 端口" + serialPort1.PortName + ", 波特率" + serialPort1.BaudRate);
-
-            toolStripStatusLabel_RetryTimes.Text = "0";
-
-            // SlaveAddr is the address every MODBUS reply must carry; "0F" gives 0x0F. Non-hex
-            // text throws FormatException, and only the low 8 bits are kept.
-            SlaveAddr = (byte)Convert.ToInt64(textBox_Addr.Text, 16);
-
-            // Any protocol text other than "MODBUS" runs the GPS sequence.
-            if (comboBox_protocal.Text == ModbusProtocol)
+            try
             {
-                BootStart((int)Convert.ToInt64(comboBox_BaudRate_boot.Text));
+                show_add("连接成功, 端口" + serialPort1.PortName + ", 波特率" + serialPort1.BaudRate);
+
+                toolStripStatusLabel_RetryTimes.Text = "0";
+
+                // SlaveAddr is the address every MODBUS reply must carry; "0F" gives 0x0F. Non-hex
+                // text throws FormatException, and only the low 8 bits are kept.
+                SlaveAddr = (byte)Convert.ToInt64(textBox_Addr.Text, 16);
+
+                // Any protocol text other than "MODBUS" runs the GPS sequence.
+                if (comboBox_protocal.Text == ModbusProtocol)
+                {
+                    BootStart((int)Convert.ToInt64(comboBox_BaudRate_boot.Text));
+                }
+                else
+                {
+                    Gps_BootStart((int)Convert.ToInt64(comboBox_BaudRate_boot.Text));
+                }
             }
-            else
+            catch (Exception ex)
             {
-                Gps_BootStart((int)Convert.ToInt64(comboBox_BaudRate_boot.Text));
+                // 地址、硬件版本或文件路径无效时停止升级
+                show_add("升级异常：" + ex.Message);
             }
 
-            // Every early return inside BootStart and Gps_BootStart ends here, so the port is
-            // closed and the controls re-enabled whatever the outcome.
+            // Every early return or exception inside BootStart and Gps_BootStart ends here, so the
+            // port is closed and the controls re-enabled whatever the outcome.
             fun_reset();
         }
 

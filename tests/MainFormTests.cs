@@ -125,6 +125,47 @@ public class MainFormTests
     }
 
     [Fact]
+    public void DevicePlugged_KeepsSelectedPort()
+    {
+        using (var first = new Device("/dev/ttyUSB88"))
+        using (var second = new Device("/dev/ttyUSB89"))
+        {
+            var form = Host.Start();
+            var ports = form.Get<ComboBox>("com_port");
+            ports.SelectedIndex = ports.Items.Count - 1;
+            string chosen = ports.Text;
+            using (var plugged = new Device("/dev/ttyUSB87"))
+            {
+                form.Call("WndProc", Message.Create(form.Handle, 0x0219, (System.IntPtr)0x8000, System.IntPtr.Zero));
+                Assert.Contains(plugged.Port, ports.Items.Cast<string>());
+                Assert.Equal(chosen, ports.Text);
+            }
+            form.Close();
+        }
+    }
+
+    [Fact]
+    public void SerialDataOnWorkerThread_IsLoggedWithoutTouchingTheList()
+    {
+        using (var device = new Device("/dev/ttyUSB90"))
+        {
+            var form = Host.Start(("DebugEnabled", true));
+            form.Call("serialPort_Open", device.Port, 115200);
+            var port = form.Get<System.IO.Ports.SerialPort>("serialPort1");
+            form.Call("send_hexstring", "0F 15 20 0A 42 4F 4F 54 CB 8B");
+            for (int i = 0; i < 100 && port.BytesToRead < 10; i++)
+                System.Threading.Thread.Sleep(10);
+            // SerialPort raises DataReceived on a worker thread; the check makes list access from there throw.
+            Control.CheckForIllegalCrossThreadCalls = true;
+            var received = System.Threading.Tasks.Task.Run(() => form.Call("serialPort1_DataReceived", null, null));
+            Assert.True(received.Wait(5000));
+            Control.CheckForIllegalCrossThreadCalls = false;
+            Assert.Contains(form.Log(), l => l.Contains("SerialPort_Read: 0F 15 E0"));
+            form.Close();
+        }
+    }
+
+    [Fact]
     public void Checksums_MatchCrc16Modbus()
     {
         var form = new mainForm();

@@ -38,10 +38,10 @@ public class UpgradeTests
     }
 
     [Fact]
-    public void Gps_WritesImageLongerThanOneBlock()
+    public void Gps_WritesImageLongerThanOneBlock_RepliesArrivingInTwoParts()
     {
         string file = Host.TempFile("app.bin", 1300);
-        using (var device = new Device("/dev/ttyUSB95"))
+        using (var device = new Device("/dev/ttyUSB95", "--split 200"))
         {
             var form = Prepare(device, "GPS", file);
             form.Get<Button>("button_start").PerformClick();
@@ -62,6 +62,23 @@ public class UpgradeTests
             Assert.Contains(log, l => l.Contains("硬件错误，停止升级！方案代码 = 8802"));
             Assert.DoesNotContain(log, l => l.Contains("擦除"));
             Assert.False(File.Exists(device.Image));
+            form.Close();
+        }
+    }
+
+    [Fact]
+    public void EmptyVersion_ReportsAndEnablesControls()
+    {
+        using (var device = new Device("/dev/ttyUSB86"))
+        {
+            var form = Prepare(device, "MODBUS", Host.TempFile("app.bin", 300));
+            form.Get<TextBox>("textBox_version").Text = "";
+            form.Get<Button>("button_start").PerformClick();
+
+            Assert.Contains("升级异常：", form.Log().Last());
+            Assert.False(form.Get<System.IO.Ports.SerialPort>("serialPort1").IsOpen);
+            Assert.True(form.Get<Button>("button_start").Enabled);
+            Assert.True(form.Get<ComboBox>("com_port").Enabled);
             form.Close();
         }
     }
