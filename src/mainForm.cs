@@ -100,17 +100,17 @@ namespace U_TOOL
         private string ReorderPortName(string friendlyName)
         {
             // 将设备名称和端口号重新排序
-            // 假设输入格式为 "COM20 (设备名称)"
-            int comIndex = friendlyName.IndexOf("(");
+            // 假设输入格式为 "设备名称 (COM20)"
+            int openIndex = friendlyName.IndexOf("(");
             int closeIndex = friendlyName.IndexOf(")");
             
             // Swaps the parts: "USB Serial Port (COM5)" becomes "COM5 (USB Serial Port)". Only the
             // first "(" and first ")" are used. Text without both comes back unchanged.
-            if (comIndex > -1 && closeIndex > comIndex)
+            if (openIndex > -1 && closeIndex > openIndex)
             {
-                string comPort = friendlyName.Substring(0, comIndex).Trim();
-                string deviceName = friendlyName.Substring(comIndex + 1, closeIndex - comIndex - 1).Trim();
-                return $"{deviceName} ({comPort})";
+                string deviceName = friendlyName.Substring(0, openIndex).Trim();
+                string comPort = friendlyName.Substring(openIndex + 1, closeIndex - openIndex - 1).Trim();
+                return $"{comPort} ({deviceName})";
             }
             
             return friendlyName;
