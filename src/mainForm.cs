@@ -2091,12 +2091,12 @@ namespace U_TOOL
             byte[] data = {  0x55, 0xAA, 0xA2, 0x00, 0x08, 0x01, 0x02, 0x02, 0x01, 0x02, 0x01, 0xA2, 0x03, 0x00, 0x00, 0x77, 0xEE };
             // The payload holds block size 512, block count and file size, each high byte first. A
             // 1000-byte file gives count 2 (rounded up) and size bytes 00 00 03 E8.
-            ushort dat = 512;
-            data[5] = (byte)(dat >> 8);
-            data[6] = (byte)(dat);
+            ushort FrameSize = 512;
+            data[5] = (byte)(FrameSize >> 8);
+            data[6] = (byte)(FrameSize);
             // The count is a ushort, so it holds up to 65535 blocks of 512 bytes.
-            ushort count = (ushort)(AppSize / dat);
-            if ((AppSize % dat) != 0) count++;
+            ushort count = (ushort)(AppSize / FrameSize);
+            if ((AppSize % FrameSize) != 0) count++;
             
             data[7] = (byte)(count >> 8);
             data[8] = (byte)(count);
