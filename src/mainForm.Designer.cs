@@ -464,7 +464,7 @@ namespace U_TOOL
                 }
                 
                 // 计算百分比文本
-                int percent = (int)(((double)Value / (double)Maximum) * 100);
+                int percent = (int)(((double)Value / Maximum) * 100);
                 string text = percent.ToString() + "%";
                 
                 // 使用系统字体测量文本大小

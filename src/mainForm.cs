@@ -188,7 +188,7 @@ namespace U_TOOL
             StringBuilder temp = new StringBuilder(255);
             // Reads at most 254 characters plus the terminator. A missing key gives "".
             GetPrivateProfileString(Section, Key, "", temp, 255, file_path);
-            return temp.ToString().Substring(0, temp.Length);
+            return temp.ToString();
         }
 
         //写文件
@@ -210,10 +210,9 @@ namespace U_TOOL
                 {
                     using (StreamWriter sw = new StreamWriter(fs))
                     {
-                        var msgitem1 = msgitem;
                         // 开始写入
                         sw.BaseStream.Seek(0, SeekOrigin.End);
-                        sw.WriteLine(msgitem1);
+                        sw.WriteLine(msgitem);
                         // 清空缓冲区
                         sw.Flush();
                     }
@@ -356,7 +355,7 @@ namespace U_TOOL
                 // typed in hex.
                 byte[] data = new byte[] { 0x0F, 0x15, 0x20, 0x0A, 0x42, 0x4F, 0x4F, 0x54, 0x00, 0x00 };
                 data[0] = (byte)Convert.ToInt64(textBox_Addr.Text, 16);
-                int DataLen = (byte)data.Length;
+                int DataLen = data.Length;
                 data[3] = (byte)DataLen;
 
                 byte[] check = Modbus_CheckSum(data, DataLen-2);
@@ -409,7 +408,7 @@ namespace U_TOOL
                                         0x00, 0x00,0x00, 0x00
                                      };
             data[0] = (byte)Convert.ToInt64(textBox_Addr.Text, 16);
-            int DataLen = (byte)data.Length;
+            int DataLen = data.Length;
             // The template is 12 bytes: "REVE", two zero bytes, then the CRC, so the length byte
             // becomes 12.
             data[3] = (byte)DataLen;
@@ -585,8 +584,7 @@ namespace U_TOOL
                     data[index++] = AppData[WriteAddr + j];
                 }
 
-                // 139 fits in a byte, so the cast keeps the length unchanged.
-                int DataLen = (byte)data.Length;
+                int DataLen = data.Length;
                 data[3] = (byte)DataLen;
 
                 byte[] check = Modbus_CheckSum(data, DataLen - 2);
@@ -1393,7 +1391,7 @@ namespace U_TOOL
             Properties.Settings.Default.Save();
 
             // Saves the bare port name, not the display text.
-            Properties.Settings.Default.com = ExtractPortName(com_port.Text);;
+            Properties.Settings.Default.com = ExtractPortName(com_port.Text);
             Properties.Settings.Default.addr = textBox_Addr.Text;
             Properties.Settings.Default.baud = comboBox_BaudRate.SelectedIndex;
             Properties.Settings.Default.MarkCode = comboBox_markingcode.Text;
