@@ -488,7 +488,6 @@ namespace U_TOOL
             }
         }
 
-        // 确保进度条使用自定义文本显示进度
         private void UpdateProgress(int value)
         {
             if (progressBar1.InvokeRequired)

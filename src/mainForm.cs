@@ -38,7 +38,6 @@ namespace U_TOOL
             DEBUG_LEVEL2 = cb_isdebug.Checked;
         }
 
-        // 添加常量
         private const int WM_DEVICECHANGE = 0x0219;
         private const int DBT_DEVICEARRIVAL = 0x8000;
         private const int DBT_DEVICEREMOVECOMPLETE = 0x8004;
