@@ -277,7 +277,7 @@ namespace U_TOOL
             }
 
             comboBox_protocal.Items.Clear();
-            comboBox_protocal.Items.Add("MODBUS");
+            comboBox_protocal.Items.Add(ModbusProtocol);
             comboBox_protocal.Items.Add("GPS");
             comboBox_protocal.SelectedIndex = 0;
             comboBox_protocal.Text = Properties.Settings.Default.IapProtocal;
